@@ -102,7 +102,6 @@ namespace LanguageChangeDetector
             foreach (var p in ports)
             {
                 port = new SerialPort(p, 9600, Parity.None, 8, StopBits.One);
-                port.DataReceived += Port_DataReceived;
                 port.WriteTimeout = 500;
                 port.ReadTimeout = 500;
                 try
@@ -114,6 +113,7 @@ namespace LanguageChangeDetector
                         var response = port.ReadLine().Replace("\r", "").Replace("\n", "");
                         if (response == "ok")
                         {
+                            port.DataReceived += Port_DataReceived;
                             break;
                         }
                         port.Close();
