@@ -55,7 +55,18 @@ namespace LanguageChangeDetector
             {
                 while (true)
                 {
-                    HandleCurrentLanguage();
+                    try
+                    {
+                        HandleCurrentLanguage();
+                    }
+                    catch (ArgumentException)
+                    {
+                    }
+                    catch (Exception)
+                    {
+                        _currentLanaguge = null;
+                        port.Close();
+                    }
                     Thread.Sleep(250);
                 }
             });
