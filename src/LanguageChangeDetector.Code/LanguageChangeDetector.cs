@@ -13,7 +13,7 @@ namespace LanguageChangeDetector
     class LanguageDetector : ApplicationContext
     {
         NotifyIcon trayIcon;
-        CultureInfo _currentLanaguge;
+        CultureInfo _currentLanguage;
         private SerialPort port;
         private bool _capsLock;
 
@@ -64,7 +64,7 @@ namespace LanguageChangeDetector
                     }
                     catch (Exception)
                     {
-                        _currentLanaguge = null;
+                        _currentLanguage = null;
                         port.Close();
                     }
                     Thread.Sleep(250);
@@ -91,11 +91,11 @@ namespace LanguageChangeDetector
             }
             var currentCulture = GetCurrentCulture();
             var capsLock = (GetKeyState(0x14) & 0xffff) != 0;
-            if (_currentLanaguge != null && _currentLanaguge.LCID == currentCulture.LCID && _capsLock == capsLock)
+            if (_currentLanguage != null && _currentLanguage.LCID == currentCulture.LCID && _capsLock == capsLock)
             {
                 return;
             }
-            _currentLanaguge = currentCulture;
+            _currentLanguage = currentCulture;
             _capsLock = capsLock;
             var currentLanguageCode = currentCulture.ThreeLetterISOLanguageName;
 
