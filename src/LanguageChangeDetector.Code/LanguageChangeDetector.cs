@@ -31,7 +31,7 @@ namespace LanguageChangeDetector
 
         public LanguageDetector()
         {
-            _capsLock = (GetKeyState(0x14) & 0xffff) != 0;
+            _capsLock = (GetKeyState((int)Keys.CapsLock) & 0xffff) != 0;
 
             trayIcon = new NotifyIcon()
             {
@@ -90,7 +90,7 @@ namespace LanguageChangeDetector
                 return;
             }
             var currentCulture = GetCurrentCulture();
-            var capsLock = (GetKeyState(0x14) & 0xffff) != 0;
+            var capsLock = (GetKeyState((int)Keys.CapsLock) & 0xffff) != 0;
             if (_currentLanguage != null && _currentLanguage.LCID == currentCulture.LCID && _capsLock == capsLock)
             {
                 return;
