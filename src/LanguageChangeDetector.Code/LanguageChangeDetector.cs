@@ -77,8 +77,7 @@ namespace LanguageChangeDetector
             var keyboardLayout = GetKeyboardLayout(GetWindowThreadProcessId(GetForegroundWindow(), IntPtr.Zero));
 
             var language = (short) keyboardLayout;
-            var culture = new CultureInfo(language);
-            return culture;
+            return new CultureInfo(language);
         }
 
         private void HandleCurrentLanguage()
